@@ -1,0 +1,4 @@
+namespace System.Runtime.CompilerServices;
+
+// Records need this type, which net48 lacks.
+internal static class IsExternalInit;
