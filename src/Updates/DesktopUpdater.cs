@@ -50,7 +50,6 @@ internal sealed class DesktopUpdater(Uri server) : IDisposable
             var buffer = new byte[81920];
             long total = 0;
             int read;
-            progress.Report(new(0));
             while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
             {
                 await output.WriteAsync(buffer, 0, read, cancellationToken);
