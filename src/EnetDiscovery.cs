@@ -27,12 +27,14 @@ internal static class EnetDiscovery
             .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType
                 is NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit
                 or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx
-                or NetworkInterfaceType.GigabitEthernet)
-            .Select(adapter => (adapter, properties: adapter.GetIPProperties()))
-            .Where(item => item.adapter.Supports(NetworkInterfaceComponent.IPv4))
-            .Select(item => new WiredAdapter(item.properties.GetIPv4Properties().Index, item.adapter.Name,
-                item.properties.UnicastAddresses.Select(unicast => unicast.Address)
-                    .Where(address => address.AddressFamily == AddressFamily.InterNetwork).ToList()))
+                or NetworkInterfaceType.GigabitEthernet && adapter.Supports(NetworkInterfaceComponent.IPv4))
+            .Select(adapter =>
+            {
+                var properties = adapter.GetIPProperties();
+                return new WiredAdapter(properties.GetIPv4Properties().Index, adapter.Name,
+                    properties.UnicastAddresses.Select(unicast => unicast.Address)
+                        .Where(address => address.AddressFamily == AddressFamily.InterNetwork).ToList());
+            })
             .ToList();
 
     /// <summary>Without an interface index, searches from the 169.254.x.x addresses of every wired
