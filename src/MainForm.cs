@@ -200,7 +200,7 @@ internal sealed class MainForm : Form
                     // The form closes right after launching the installer, presumably so it can
                     // replace the running files; the returned handle is released but the installer
                     // keeps running.
-                    using var __ = _updater.Launch(installer);
+                    using var installerProcess = _updater.Launch(installer);
                     Close();
                     return;
                 }
