@@ -454,13 +454,13 @@ internal sealed class MainForm : Form
         }
 
         _status.Text = "Comprobando Android Auto mediante SSH…";
-        var detected2 = await SshFeatureOperation.CheckAsync(
+        var filesFound = await SshFeatureOperation.CheckAsync(
             validation.Feature.Id, detected, access, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
         // The code is cleared only after a completed check, so a cancellation or failure earlier
         // leaves it in place for a retry.
         _code.Clear();
-        _status.Text = detected2
+        _status.Text = filesFound
             ? "SSH autenticado. Se han encontrado los archivos principales de Android Auto."
             : "SSH autenticado. No se han encontrado los archivos principales de Android Auto.";
     }
